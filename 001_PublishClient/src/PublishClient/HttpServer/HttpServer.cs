@@ -1,0 +1,511 @@
+using Newtonsoft.Json.Linq;
+using PublishClient.Common;
+using PublishClient.Service;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Timers;
+using System.Web;
+
+namespace PublishClient.HttpServer
+{
+    public class HttpServer
+    {
+        private HttpListener listner;
+        private ConcurrentDictionary<string, ConcurrentQueue<object>> DataCache;
+        private Dictionary<string, HttpListenerWebSocketContext> websocketClients;
+        string clientNmae = "webClient";
+        WebSocket backWebSocketClient;
+        System.Timers.Timer backResultTimer;
+        List<string> urls;
+        public bool isListing;
+        bool backing;
+        public EventHandler<Exception> OnError;
+        public EventHandler<string> OnReciveMsg;
+        public EventHandler<string> OnSocketMsg;
+        public EventHandler<string> Started;
+
+        public HttpServer(List<string> listenUrls)
+        {
+            backResultTimer = new System.Timers.Timer();
+            backResultTimer.Interval = 1000;
+            backResultTimer.Elapsed += DoBackList;
+            websocketClients = new Dictionary<string, HttpListenerWebSocketContext>();
+            DataCache = new ConcurrentDictionary<string, ConcurrentQueue<object>>();
+            listner = new HttpListener();
+            if (listenUrls == null || listenUrls.Count == 0)
+            {
+                throw new Exception("需要监听的地址+端口不能为空");
+            }
+
+            foreach (var url in listenUrls)
+            {
+                if (!url.StartsWith("http")) {
+                    throw new Exception("非法url，请输入完整url");
+                }
+            }
+            
+            urls = listenUrls;
+            if (urls == null || urls.Count == 0)
+            {
+                throw new Exception("需要监听的地址+端口不能为空");
+            }
+        }
+
+        /// <summary>
+        /// 启动
+        /// </summary>
+        public async void start()
+        {
+            if (listner.IsListening)
+            { return; }
+            if (urls.Count == 0) { return; }
+
+            foreach (var url in urls)
+            {
+                try
+                {
+                    listner.Prefixes.Add(url);
+                    listner.Start();
+                    await Task.Delay(100);
+                    Started?.Invoke(listner,url.Split(':')[2].Split('/')[0]);
+                    backResultTimer.Start();
+                    break;
+                }
+                catch (Exception e)
+                {
+                    await Task.Delay(100);
+                    listner = new HttpListener();
+                }
+            }
+
+            isListing = listner.IsListening;
+            while (listner.IsListening)
+            {
+                HttpListenerContext context = null;
+                try
+                {
+                    context = await listner.GetContextAsync().ConfigureAwait(false);
+                    if (context.Request.IsWebSocketRequest)
+                    {
+                        var originStr = context?.Request.QueryString.Get("origin")??"";
+                        if (originStr== "client" || (context.Request.Headers.Get("Origin")??"").StartsWith("app:/"))
+                        {
+                            webSocketIn(context, clientNmae);
+                        }
+                        else
+                        {
+                            webSocketIn(context, "otherClient");
+                        }
+                    }
+                    else
+                    {
+                        RequestIn(context);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    OnError?.Invoke(listner, ex);
+                    continue;
+                }
+            }
+            listner.Stop();
+            isListing = false;
+        }
+
+        private async Task webSocketIn(HttpListenerContext context, string clientName)
+        {
+            try
+            {
+                if (websocketClients.ContainsKey(clientName))
+                {
+                    var olws = websocketClients[clientName].WebSocket;
+
+                    var newWs = await context.AcceptWebSocketAsync(null);
+                    websocketClients[clientName] = newWs;
+
+                    if (olws.State == WebSocketState.Open)
+                    {
+                        olws.Abort();
+                    }
+                }
+                else
+                {
+                    var newWs = await context.AcceptWebSocketAsync(null);
+                    websocketClients.Add(clientName, newWs);
+                }
+                GetingData(websocketClients[clientName]);
+            }
+            catch (Exception e)
+            {
+                OnError.Invoke(listner, e);
+            }
+        }
+
+        private async Task GetingData(HttpListenerWebSocketContext socketContext)
+        {
+            WebSocket webSocket = socketContext?.WebSocket;
+            while (webSocket?.State == WebSocketState.Open)
+            {
+                if (webSocket?.State == WebSocketState.Open)
+                {
+                    if (webSocket.State == WebSocketState.Aborted || webSocket.State == WebSocketState.Closed)
+                    {
+                        break;
+                    }
+
+                    try
+                    {
+                        List<byte> resultBytes = new List<byte>();
+                        int waitTimes = 50;
+                        WebSocketReceiveResult result;
+
+                        //主要长度超过缓冲区，循环分段接收
+                        do
+                        {
+                            byte[] buffer = new byte[2048];
+                            ArraySegment<byte> msgRe = new ArraySegment<byte>(buffer);
+                            result = await webSocket.ReceiveAsync(msgRe, CancellationToken.None).ConfigureAwait(false);
+
+                            if (result.Count < buffer.Length)
+                            {
+                                waitTimes--;
+                                var retn = msgRe.Slice(0, result.Count);
+                                resultBytes.AddRange(retn);
+                            }
+                            else
+                            {
+                                resultBytes.AddRange(msgRe);
+                            }
+                        } while (!result.EndOfMessage && waitTimes > 0);
+
+                        string resultStr = Encoding.UTF8.GetString(resultBytes.ToArray()) ?? "";
+                        if (!string.IsNullOrWhiteSpace(resultStr))
+                        {
+                            OnSocketMsg.Invoke(listner, resultStr?.Trim());
+                        }
+
+                        SendMessage("Receive:" + resultStr.Length, webSocket);
+                    }
+                    catch (Exception e)
+                    {
+                        OnError.Invoke(listner, e);
+                    }
+                }
+            }
+        }
+        private async Task<bool> SendMessage(string data, WebSocket webSocket)
+        {
+            if (string.IsNullOrWhiteSpace(data) || webSocket?.State != WebSocketState.Open)
+            { return true; }
+            try
+            {
+                var content = Encoding.UTF8.GetBytes(data);
+                var buffer = new ArraySegment<byte>(content);
+                await webSocket.SendAsync(
+                    buffer, WebSocketMessageType.Text,
+                    true, CancellationToken.None).ConfigureAwait(false);
+                return true;
+            }
+            catch (Exception e)
+            {
+                OnError.Invoke(listner, e);
+                return false;
+            }
+        }
+
+        public async Task<bool> PostTaskDone(object result)
+        {
+            if (DataCache.ContainsKey(clientNmae))
+            {
+                DataCache[clientNmae].Enqueue(result);
+            }
+            else
+            {
+                ConcurrentQueue<object> bag = new ConcurrentQueue<object>();
+                bag.Enqueue(result);
+                DataCache.TryAdd(clientNmae, bag);
+            }
+            return true;
+        }
+
+        private async void DoBackList(object sender, EventArgs e)
+        {
+            if (backing) return;
+            try
+            {
+                backing = true;
+                if (DataCache != null && DataCache.ContainsKey(clientNmae))
+                {
+                    var bagList = DataCache[clientNmae];
+                    if (!(bagList?.Count > 0))//没数据,直接返回
+                    {
+                        return ;
+                    }
+
+                    //检查链接并发送数据
+                    //为了发送实时,把数据读取放在了连接检查之上
+                    if (backWebSocketClient == null || backWebSocketClient.State != WebSocketState.Open)
+                    {
+                        if (websocketClients.ContainsKey(clientNmae))
+                        {
+                            backWebSocketClient = websocketClients[clientNmae].WebSocket;
+                        }
+                    }
+                    if (backWebSocketClient?.State != WebSocketState.Open)
+                    {
+                        return ;
+                    }
+
+                    while (bagList?.Count > 0)
+                    {
+                        object result = null;
+                        bagList.TryDequeue(out result);
+                        if (result != null)
+                        {
+                            var backRe = await SendMessage(result.ToString(), backWebSocketClient).ConfigureAwait(false);
+                            if (!backRe)
+                            {//失败则重新放入
+                                DataCache[clientNmae].Enqueue(result);
+                            }
+                        }
+                        result = null;
+                    }
+                }
+                return ;
+            }
+            catch (Exception ex)
+            {
+                OnError.Invoke(listner, ex);
+                return ;
+            }
+            finally
+            {
+                backing = false;
+            }
+        }
+
+        /// <summary>
+        /// 关闭
+        /// </summary>
+        public async void stop()
+        {
+            if (listner != null&& listner.IsListening)
+            {
+                try
+                {
+                    listner?.Stop();
+                    listner?.Close();
+                    listner = new HttpListener();
+                    isListing = false;
+                }
+                catch (Exception e)
+                {
+                    OnError.Invoke(listner, e);
+                }
+            }
+        }
+
+        private async Task CacheDataIn(string result)
+        {
+            var resultStr = result.Split('&');
+            var type = resultStr[0].Split('=')[1];
+            var dataStr = HttpUtility.UrlDecode(resultStr[1].Split('=')[1]);
+            if (DataCache.ContainsKey(type))
+            {
+                DataCache[type].Enqueue(dataStr);
+            }
+            else
+            {
+                ConcurrentQueue<object> bag = new ConcurrentQueue<object>();
+                bag.Enqueue(dataStr);
+                for (int j = 0; j < 3; j++)
+                {
+                    if (DataCache.TryAdd(type, bag))
+                    { break; }
+                    await Task.Delay(20);
+                }
+            }
+        }
+        private async Task<string> GetCacheData(string typeStr)
+        {
+            if (DataCache.ContainsKey(typeStr))
+            {
+                object result = null;
+                for (int i = 0; i < 3; i++)
+                {
+                    if (DataCache[typeStr].TryDequeue(out result))
+                    {
+                        break;
+                    }
+                    else
+                    {
+                        await Task.Delay(20);
+                    }
+                }
+                return result?.ToString() ?? "";
+            }
+            else
+            {
+                return "";
+            }
+        }
+
+        /// <summary>
+        /// //http请求接收
+        /// </summary>
+        /// <param name="context"></param>
+        /// <returns></returns>
+        private async Task RequestIn(HttpListenerContext context)
+        {
+            try
+            {
+                HttpListenerRequest request = context.Request;
+                int l = 0;
+                List<byte> ins = new List<byte>();
+                long availabLength = request.ContentLength64;
+                byte[] bbb = new byte[8192];
+
+                int times = 10;
+                while (ins.Count < availabLength && times > 0)
+                {
+                    int toRead = (int)Math.Min(bbb.Length, availabLength - ins.Count);
+                    l = await request.InputStream.ReadAsync(bbb, 0, toRead);
+                    if (l > 0)
+                    {
+                        ins.AddRange(new ArraySegment<byte>(bbb, 0, l));
+                    }
+                    else
+                    {
+                        times -= 1;
+                        await Task.Delay(10);
+                    }
+                }
+
+                string result = Encoding.UTF8.GetString(ins.ToArray()).Trim();
+
+                string type = "ok:" + ins.Count + "/" + availabLength;
+
+                if (ins.Count != availabLength)
+                {
+                    type = "TimeOut";
+                }
+                else if (ServiceCenter.PubService==null)
+                {
+                    type = "wait";
+                    if (!string.IsNullOrWhiteSpace(result) && result.Length > 100)
+                    {
+                        OnReciveMsg?.Invoke(listner, result);
+                    }
+                }
+                else if (result?.StartsWith("type") == true)//缓存
+                {
+                    await CacheDataIn(result).ConfigureAwait(false);
+                }
+                else if (result?.Length <= 100) //副主机询问等获取
+                {
+                    type = await GetCacheData(result).ConfigureAwait(false);
+                }
+                else if (!string.IsNullOrWhiteSpace(result) && result.Length > 100)
+                {
+                    if (result.StartsWith("{"))
+                    {
+                        await DoTask(context, result).ConfigureAwait(false);
+                        return;
+                    }
+                    else //做旧的格式化字符串任务
+                    {
+                        OnReciveMsg?.Invoke(listner, result);
+                    }
+                }
+                else
+                {
+                    type = "too short";
+                }
+
+                //返回收到的消息
+                HttpListenerResponse response = context.Response;
+                using (response)
+                {
+                    response.AppendHeader("Access-Control-Allow-Origin", "*");
+                    response.AppendHeader("Charset", "utf-8");
+                    JObject jo = new JObject();
+                    if (!type.StartsWith("{"))
+                    {
+                        jo["Msg"] = type;
+                    }
+                    else
+                    {
+                        jo = null;
+                    }
+                    byte[] buffer = Encoding.UTF8.GetBytes(jo != null ? jo.ToString() : type);
+                    response.ContentLength64 = buffer.Length;
+                    response.ContentEncoding = Encoding.UTF8;
+                    System.IO.Stream output = response.OutputStream;
+                    await output.WriteAsync(buffer, 0, buffer.Length);
+                    output.Close();
+                    response.Close();
+                }
+            }
+            catch (Exception ex)
+            {
+                context?.Response?.Close();
+                OnError?.Invoke(listner, ex);
+                return ;
+            }
+        }
+
+        /// <summary>
+        /// 从服务端直接启动任务
+        /// </summary>
+        /// <param name="context"></param>
+        /// <param name="msg"></param>
+        /// <returns></returns>
+        private async Task DoTask(HttpListenerContext context, string msg)
+        {
+            JObject jo = new JObject();
+            string type = "ok";
+            try
+            {
+                type = await ServiceCenter.DoTaskNow(JObject.Parse(msg)).ConfigureAwait(false);
+
+                //返回收到的消息
+                HttpListenerResponse response = context.Response;
+                using (response)
+                {
+                    response.AppendHeader("Access-Control-Allow-Origin", "*");
+                    response.AppendHeader("Charset", "utf-8");
+                    if (!type.StartsWith("{"))
+                    {
+                        jo["Msg"] = type;
+                    }
+                    else
+                    {
+                        jo = null;
+                    }
+                    byte[] buffer = Encoding.UTF8.GetBytes(jo != null ? jo.ToString() : type);
+                    response.ContentLength64 = buffer.Length;
+                    response.ContentEncoding = Encoding.UTF8;
+                    System.IO.Stream output = response.OutputStream;
+                    await output.WriteAsync(buffer, 0, buffer.Length);
+                    output.Close();
+                    response.Close();
+                }
+
+
+            }
+            catch (Exception ex)
+            {
+                context?.Response?.Close();
+                OnError?.Invoke(listner, ex);
+                return ;
+            }
+        }
+    }
+}

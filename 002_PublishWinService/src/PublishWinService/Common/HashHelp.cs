@@ -1,0 +1,38 @@
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace PublishWinService.Common
+{
+    public static class HashHelp
+    {
+        /// <summary>
+        /// Hashes the UTF-8 bytes of the text.
+        /// </summary>
+        public static string GetMD5(string input)
+        {
+            MD5 md5Hash = MD5.Create();
+            return GetMD5(Encoding.UTF8.GetBytes(input));
+
+        }
+
+
+        /// <summary>
+        /// Returns lowercase hex, two characters per byte. A 16 byte MD5 digest becomes a 32
+        /// character string.
+        /// </summary>
+        public static string GetMD5(byte[] inputBytes)
+        {
+            MD5 md5Hash = MD5.Create();
+            byte[] data = md5Hash.ComputeHash(inputBytes);
+
+            StringBuilder sBuilder = new StringBuilder();
+
+            for (int i = 0; i < data.Length; i++)
+            {
+                sBuilder.Append(data[i].ToString("x2"));
+            }
+            return sBuilder.ToString();
+        }
+    }
+}
