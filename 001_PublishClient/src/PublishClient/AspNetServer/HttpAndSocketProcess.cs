@@ -336,11 +336,11 @@ namespace PubLishClient.AspNetServer
 
                 int byteLen = 0;
                 List<byte> reciveByteStr = new List<byte>();
-                var contLen = request.ContentLength ?? 1;
+                var contLen = request.ContentLength ?? 0;
                 byte[] recevieByte = new byte[contLen];
                 int len = 0;
                 int waitTimes = 50;
-                while (waitTimes > 0 && contLen > 1)
+                while (waitTimes > 0 && contLen > 0)
                 {
                     byteLen = await request.Body.ReadAsync(recevieByte, 0, recevieByte.Length);
                     waitTimes--;
@@ -368,7 +368,7 @@ namespace PubLishClient.AspNetServer
                 var strRet = Encoding.UTF8.GetString(reciveByteStr?.Count > 0 ? reciveByteStr.ToArray() : recevieByte)
                     .Trim();
                 var responseString = "ok:" + reciveByteStr.Count + "/" + contLen;
-                if (contLen > 1 && reciveByteStr.Count != contLen)
+                if (contLen > 0 && reciveByteStr.Count != contLen)
                 {
                     OnError.Invoke(null,
                         new Exception("reciveError:" + reciveByteStr.Count + "/" + contLen));

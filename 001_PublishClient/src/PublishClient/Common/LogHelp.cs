@@ -12,7 +12,7 @@ namespace PublishClient.Common
     /// <summary>
     /// 日志辅助类
     /// </summary>
-    public class LogHelp
+    public static class LogHelp
     {
         /// <summary>
         /// Not used anywhere in this class; the bytes are kept as they stand.
@@ -72,7 +72,7 @@ namespace PublishClient.Common
             {
                 try
                 {
-                    string dirPath = BasePath + @"Log" + Path.DirectorySeparatorChar;
+                    string dirPath = BasePath + Path.DirectorySeparatorChar + @"Log" + Path.DirectorySeparatorChar;
                     if (!Directory.Exists(dirPath)) //判断 存放文本文件 的文件夹是否存在
                     {
                         Directory.CreateDirectory(dirPath); //创建
@@ -136,7 +136,7 @@ namespace PublishClient.Common
         /// <param name="data"></param>
         /// <param name="Stack"></param>
         /// <param name="ex"></param>
-        public static void WriteLog(string directoryname, string logtype, string data, System.Diagnostics.StackTrace Stack = null, System.Exception ex = null)
+        public static void WriteLog(this string directoryname, string logtype, string data, System.Diagnostics.StackTrace Stack = null, System.Exception ex = null)
         {
             // The timer is created lazily on the first log call, so nothing is flushed until then.
             // The null check is not locked, so two racing first calls can each start a timer.
@@ -296,12 +296,12 @@ namespace PublishClient.Common
         /// <param name="name"></param>
         public static void WriteDataFile(string data, string name)
         {
-            if (!Directory.Exists(BasePath + @"Log" + Path.DirectorySeparatorChar)) //判断 存放文本文件 的文件夹是否存在
+            if (!Directory.Exists(BasePath + Path.DirectorySeparatorChar + @"Log" + Path.DirectorySeparatorChar)) //判断 存放文本文件 的文件夹是否存在
             {
-                Directory.CreateDirectory(BasePath + @"Log" + Path.DirectorySeparatorChar); //创建
+                Directory.CreateDirectory(BasePath + Path.DirectorySeparatorChar + @"Log" + Path.DirectorySeparatorChar); //创建
             }
             // Overwrites any file with the same name; it does not append.
-            File.WriteAllText(BasePath + @"Log" + Path.DirectorySeparatorChar + name + ".txt", data); //直接使用WriteAllText方法，把字符串写入文本，FileMode.Create模式。
+            File.WriteAllText(BasePath + Path.DirectorySeparatorChar + @"Log" + Path.DirectorySeparatorChar + name + ".txt", data); //直接使用WriteAllText方法，把字符串写入文本，FileMode.Create模式。
         }
 
         /// <summary>

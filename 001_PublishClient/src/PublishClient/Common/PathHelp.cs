@@ -1,4 +1,5 @@
 using PublishClient.Service;
+using PublishWinService.Common;
 using System;
 using System.Collections.Generic;
 using System.IO;

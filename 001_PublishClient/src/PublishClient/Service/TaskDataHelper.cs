@@ -106,7 +106,7 @@ namespace PublishClient.Service
             }
             catch (Exception ex)
             {
-                LogHelp.WriteLog("TaskCheck","ParseTaskError", taskData?.ToString(), exception : ex);
+                LogHelp.WriteLog("TaskCheck","ParseTaskError", taskData?.ToString(), ex : ex);
                 return new JObject() { { "tError",( ex.Message) } };
             }
         }

@@ -34,5 +34,26 @@ namespace PublishWinService.Common
             }
             return sBuilder.ToString();
         }
+
+        /// <summary>
+        /// XORs each byte of data with the key, repeated over the data's length.
+        /// </summary>
+        public static byte[] Encrypt(byte[] data, byte[] key)
+        {
+            byte[] result = new byte[data.Length];
+            for (int i = 0; i < data.Length; i++)
+            {
+                result[i] = (byte)(data[i] ^ key[i % key.Length]);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The XOR is its own inverse, so this undoes Encrypt with the same key.
+        /// </summary>
+        public static byte[] Decrypt(byte[] data, byte[] key)
+        {
+            return Encrypt(data, key);
+        }
     }
 }

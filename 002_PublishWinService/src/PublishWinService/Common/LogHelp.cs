@@ -93,7 +93,7 @@ namespace PublishWinService.Common
             {
                 try
                 {
-                    string basepath = BasePath + "Log" + Path.DirectorySeparatorChar.ToString();
+                    string basepath = BasePath + Path.DirectorySeparatorChar.ToString() + "Log" + Path.DirectorySeparatorChar.ToString();
 
                     if (!Directory.Exists(basepath))
                     {
@@ -281,11 +281,11 @@ namespace PublishWinService.Common
         /// <param name="name"></param>
         public static void WriteDataFile(string data,string name)
         {
-            if (!Directory.Exists(BasePath + "Log" + Path.DirectorySeparatorChar.ToString()))
+            if (!Directory.Exists(BasePath + Path.DirectorySeparatorChar.ToString() + "Log" + Path.DirectorySeparatorChar.ToString()))
             {
-                Directory.CreateDirectory(BasePath + "Log" + Path.DirectorySeparatorChar.ToString());
+                Directory.CreateDirectory(BasePath + Path.DirectorySeparatorChar.ToString() + "Log" + Path.DirectorySeparatorChar.ToString());
             }
-            string file = BasePath + "Log" + Path.DirectorySeparatorChar.ToString() + name + ".txt";
+            string file = BasePath + Path.DirectorySeparatorChar.ToString() + "Log" + Path.DirectorySeparatorChar.ToString() + name + ".txt";
             // Overwrites any existing file of that name.
             File.WriteAllText(file, data);
         }
