@@ -40,6 +40,16 @@ namespace PubLishClientCore.Tests
             return await response.Content.ReadAsStringAsync();
         }
 
+        /// <summary>
+        /// A post as a page of this origin sends it.
+        /// </summary>
+        public static Task<HttpResponseMessage> PostFrom(string origin, string body, string url = Url)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(body) };
+            request.Headers.Add("Origin", origin);
+            return http.SendAsync(request);
+        }
+
         public static async Task<string> Msg(string body, string url = Url)
         {
             return (string)JObject.Parse(await Post(body, url))["Msg"];

@@ -23,8 +23,11 @@ namespace PubLishClientCore.Tests
         public async Task CachedValueIsServedOnceByItsKey()
         {
             Assert.Equal("ok:13/13", await Msg("type=k&data=v"));
+            // A page of another origin neither takes the value nor reads it; the app's own page reads.
+            Assert.Equal(HttpStatusCode.Forbidden, (await PostFrom("http://localhost:3000", "k")).StatusCode);
             Assert.Equal("v", await Msg("k"));
             Assert.Equal("", await Msg("k"));
+            Assert.Equal("app:/desktop", (await PostFrom("app:/desktop", "k")).Headers.GetValues("Access-Control-Allow-Origin").Single());
         }
 
         [Fact]
@@ -84,12 +87,29 @@ namespace PubLishClientCore.Tests
                     await ReceiveUntil(ws, answer);
                 }
             }
+
+            // A web page's socket is not the app's, whatever its query says.
+            using (var page = await PageSocket("ws://127.0.0.1:8300/api/localtask?origin=client"))
+            {
+                Assert.StartsWith("ok:", await Msg("type=pageKey&data=forTheApp"));
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ReceiveUntil(page, "forTheApp", 3000));
+            }
         }
 
-        private static async Task ReceiveUntil(WebSocket ws, string expected)
+        private static async Task<ClientWebSocket> PageSocket(string url)
+        {
+            var ws = new ClientWebSocket();
+            ws.Options.SetRequestHeader("Origin", "http://localhost:3000");
+            await ws.ConnectAsync(new Uri(url), CancellationToken.None);
+            await ws.SendAsync(Encoding.UTF8.GetBytes("hello"), WebSocketMessageType.Text, true, CancellationToken.None);
+            await ReceiveUntil(ws, "Receive:5");
+            return ws;
+        }
+
+        private static async Task ReceiveUntil(WebSocket ws, string expected, int wait = 10000)
         {
             var buffer = new byte[8192];
-            using (var timeout = new CancellationTokenSource(10000))
+            using (var timeout = new CancellationTokenSource(wait))
             {
                 while (true)
                 {
@@ -137,7 +157,14 @@ namespace PubLishClientCore.Tests
             {
                 Assert.True(await Eventually(() => Task.FromResult(server.isListing)));
                 Assert.Equal("ok:25/25", await Msg("type=oldKey&data=oldValue", url));
+                Assert.Equal(HttpStatusCode.Forbidden, (await PostFrom("http://localhost:3000", "oldKey", url)).StatusCode);
                 Assert.Equal("oldValue", await Msg("oldKey", url));
+
+                using (var page = await PageSocket(url.Replace("http", "ws") + "?origin=client"))
+                {
+                    await server.PostTaskDone("forTheApp");
+                    await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ReceiveUntil(page, "forTheApp", 3000));
+                }
 
                 var task = NewTask("5");
                 Assert.Equal(2, (int)JObject.Parse(await Post(task.ToString(), url))["state"]);

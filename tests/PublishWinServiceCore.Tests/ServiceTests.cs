@@ -56,6 +56,9 @@ namespace PublishWinServiceCore.Tests
             {
                 Assert.True(await Eventually(() => Starts() >= 2));
                 Assert.True(await Eventually(() => ReadLog().Contains("client启动-->" + Client + "成功")));
+
+                File.Delete(Client);
+                Assert.True(await Eventually(() => ReadLog().Contains("启动文件被缺失")));
             }
             finally
             {
@@ -79,7 +82,6 @@ namespace PublishWinServiceCore.Tests
             File.Delete(Client);
             await host.StopAsync();
             Assert.Empty(Process.GetProcessesByName("PubLishClientCore.exe"));
-            Assert.True(await Eventually(() => ReadLog().Contains("启动文件被缺失")));
         }
 
         [Fact]

@@ -65,18 +65,21 @@ namespace PublishWinServiceCore
 
         /// <summary>
         /// Reading isStart forces ServiceCenter's static constructor to run, which starts its
-        /// polling timer. The timer keeps running after this method returns.
+        /// polling timer; after an earlier stop the timer is started again. The timer keeps
+        /// running after this method returns, until StopAsync.
         /// </summary>
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
             await Task.Delay(1000);
             var t = PublishWinService.Service.ServiceCenter.isStart;
+            PublishWinService.Service.ServiceCenter.InitTimer.Start();
         }
 
         public override async Task StopAsync(CancellationToken stopToken)
         {
-            // This counter is shared by both kill loops, so the watchdog loop only gets the
-            // attempts the client loop left over.
+            // The polling timer stops first, so no tick starts the client again while it is killed.
+            PublishWinService.Service.ServiceCenter.InitTimer.Stop();
+            // Each kill loop gets its own three attempts.
             int waitTimes = 3;
             //杀PubLishClientCore.exe
             var ps = System.Diagnostics.Process.GetProcessesByName(PublishWinService.Service.ServiceCenter.ClientName.Split('.')[0]);
@@ -96,6 +99,7 @@ namespace PublishWinServiceCore
                     ps = System.Diagnostics.Process.GetProcessesByName(PublishWinService.Service.ServiceCenter.ClientName);
             }
             //杀ServiceWatch.exe
+            waitTimes = 3;
             ps = System.Diagnostics.Process.GetProcessesByName(PublishWinService.Service.ServiceCenter.WatchClient.Split('.')[0]);
             if (ps != null && ps.Length < 1)
                 ps = System.Diagnostics.Process.GetProcessesByName(PublishWinService.Service.ServiceCenter.WatchClient);

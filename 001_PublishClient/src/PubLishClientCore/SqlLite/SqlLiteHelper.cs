@@ -60,6 +60,7 @@ namespace PubLishClientCore.SqlLite
                 {
                     return false;
                 }
+                initing = true;
                 try
                 {
                     // The cutoff is never later than a week ago. Passing DateTime.Now removes rows
@@ -104,9 +105,9 @@ namespace PubLishClientCore.SqlLite
                     tmpList.Add(new TransModel { CmdText = this.createIndex });
                     // @expireDate in deleteExpireData binds to this parameter.
                     var newLess = new SQLiteParameter { ParameterName = "expireDate", Value = expireDate };
-                    //删除过期数据
-                    ExecuteNonQuery(deleteExpireData, newLess);
                     var result = await ExecTransaction(tmpList);
+                    //删除过期数据,表建好之后
+                    await ExecuteNonQuery(deleteExpireData, newLess);
                     // Only a committed schema transaction marks the helper as initialised. A
                     // failure leaves later calls free to retry.
                     inited = result;

@@ -31,6 +31,7 @@ namespace PubLishClient.AspNetServer
         public EventHandler<string> Started;
 
         private bool backing;
+        private System.Threading.SemaphoreSlim sending = new System.Threading.SemaphoreSlim(1, 1);
 
         public HttpAndSocketProcess()
         {
@@ -148,10 +149,11 @@ namespace PubLishClient.AspNetServer
         {
             if (string.IsNullOrWhiteSpace(data) || webSocket?.State != WebSocketState.Open)
             {
-                return true;
+                return string.IsNullOrWhiteSpace(data);
             }
 
             bool handled = false;
+            await sending.WaitAsync().ConfigureAwait(false);
             try
             {
 
@@ -165,6 +167,10 @@ namespace PubLishClient.AspNetServer
             {
                 OnError.Invoke(null, e);
                 return false;
+            }
+            finally
+            {
+                sending.Release();
             }
 
             return handled;
@@ -275,7 +281,7 @@ namespace PubLishClient.AspNetServer
                     await Task.Delay(100);
                 }
 
-                bag.Enqueue(value);
+                DataCache[type].Enqueue(value);
             }
             if (DataCache.ContainsKey(clientName))
             {
@@ -333,14 +339,27 @@ namespace PubLishClient.AspNetServer
             try
             {
                 var request = context.Request;
+                // A program sends no Origin; of web pages only the app's own (app:/) may use the server.
+                var origin = request.Headers["Origin"].ToString();
+                if (origin != "" && !origin.StartsWith("app:/"))
+                {
+                    context.Response.StatusCode = 403;
+                    return;
+                }
 
                 int byteLen = 0;
                 List<byte> reciveByteStr = new List<byte>();
-                var contLen = request.ContentLength ?? 0;
+                if (request.ContentLength == null)
+                {
+                    var body = new System.IO.MemoryStream();
+                    await request.Body.CopyToAsync(body);
+                    reciveByteStr.AddRange(body.ToArray());
+                }
+                var contLen = request.ContentLength ?? reciveByteStr.Count;
                 byte[] recevieByte = new byte[contLen];
                 int len = 0;
                 int waitTimes = 50;
-                while (waitTimes > 0 && contLen > 0)
+                while (waitTimes > 0 && contLen > reciveByteStr.Count)
                 {
                     byteLen = await request.Body.ReadAsync(recevieByte, 0, recevieByte.Length);
                     waitTimes--;
@@ -428,7 +447,7 @@ namespace PubLishClient.AspNetServer
                 #region response
 
                 HttpResponse response = context.Response;
-                response.Headers.Add("Access-Control-Allow-Origin", "*");
+                response.Headers.Add("Access-Control-Allow-Origin", context.Request.Headers["Origin"]);
                 response.Headers.Add("Charset", "utf-8");
                 JObject jo = new JObject();
                 if (!responseString.StartsWith("{"))
@@ -468,7 +487,7 @@ namespace PubLishClient.AspNetServer
                 #region responds
 
                 HttpResponse response = context.Response;
-                response.Headers.Add("Access-Control-Allow-Origin", "*");
+                response.Headers.Add("Access-Control-Allow-Origin", context.Request.Headers["Origin"]);
                 response.Headers.Add("Charset", "utf-8");
 
                 if (!resultStr.StartsWith("{"))
@@ -517,7 +536,13 @@ namespace PubLishClient.AspNetServer
                 #region CannotDelete
 
                var queryValue = context.Request.QueryString.Value;
-               if (queryValue.Contains("origin=client"))
+               // Results go only to the desktop app on this machine: origin=client sent by a program
+               // (no Origin header), or the app's own app:/ Origin.
+               if (!System.Net.IPAddress.IsLoopback(context.Connection.RemoteIpAddress))
+               {
+                   webSocketIn(webSocket, otherName);
+               }
+               else if (queryValue.Contains("origin=client") && !context.Request.Headers.ContainsKey("Origin"))
                {
                    webSocketIn(webSocket, clientName);
                }
@@ -586,7 +611,7 @@ namespace PubLishClient.AspNetServer
 
                     if (re2 != null && !re2.CloseStatus.HasValue)
                     {
-                        SendMessage("Receive:"+buf.Length, webSocket);
+                        await SendMessage("Receive:"+buf.Length, webSocket);
                         resultBytes = null;
                         continue;
                     }

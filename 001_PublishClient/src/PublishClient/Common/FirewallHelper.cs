@@ -276,9 +276,9 @@ namespace PublishClient.Common
 
                 return true;
             }
-            catch (NotFiniteNumberException)
+            catch (NotSupportedException)
             {
-                // Only NotFiniteNumberException is caught here; firewall errors reach the caller.
+                // As in the application rules, only NotSupportedException becomes false.
                 return false;
             }
 
@@ -312,9 +312,9 @@ namespace PublishClient.Common
                 FirewallManager.Instance.Rules.Remove(rule);
                 return true;
             }
-            catch (NotFiniteNumberException)
+            catch (NotSupportedException)
             {
-                // As in AllowPort, only NotFiniteNumberException becomes false.
+                // As in AllowPort, only NotSupportedException becomes false.
                 return false;
             }
 

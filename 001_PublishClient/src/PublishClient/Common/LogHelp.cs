@@ -139,22 +139,25 @@ namespace PublishClient.Common
         public static void WriteLog(this string directoryname, string logtype, string data, System.Diagnostics.StackTrace Stack = null, System.Exception ex = null)
         {
             // The timer is created lazily on the first log call, so nothing is flushed until then.
-            // The null check is not locked, so two racing first calls can each start a timer.
-            if (IOTimer == null)
+            // The check is locked, so two racing first calls start one timer.
+            lock (obj_lockFile)
             {
-                IOTimer = new Timer();
-                // The queue is flushed every 2 seconds; the writting flag stops a slow flush from
-                // overlapping the next tick.
-                IOTimer.Interval = 2000;
-                IOTimer.Elapsed += (a, e) =>
+                if (IOTimer == null)
                 {
-                    if (writting)
+                    IOTimer = new Timer();
+                    // The queue is flushed every 2 seconds; the writting flag stops a slow flush from
+                    // overlapping the next tick.
+                    IOTimer.Interval = 2000;
+                    IOTimer.Elapsed += (a, e) =>
                     {
-                        return;
-                    }
-                    WriteLogToFile();
-                };
-                IOTimer.Start();
+                        if (writting)
+                        {
+                            return;
+                        }
+                        WriteLogToFile();
+                    };
+                    IOTimer.Start();
+                }
             }
 
             var item = new ErrorInfo
@@ -183,11 +186,15 @@ namespace PublishClient.Common
         {
             // async void: exceptions cannot reach the timer, so every failure has to be caught in
             // here.
-            if (writting || ErrorList == null || ErrorList.Count == 0)
+            // Checked and set under the lock, so two ticks cannot both start a flush.
+            lock (obj_lockFile)
             {
-                return;
+                if (writting || ErrorList == null || ErrorList.Count == 0)
+                {
+                    return;
+                }
+                writting = true;
             }
-            writting = true;
 
             FileStream fs = null;
             StreamWriter sw = null;

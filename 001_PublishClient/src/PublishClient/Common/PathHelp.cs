@@ -38,12 +38,12 @@ namespace PublishClient.Common
                 }
                 catch (Exception ex)
                 {
-                    LogHelp.WriteLog(ServiceCenter.LogPath, "fileEx", "errorOut");
+                    LogHelp.WriteLog(ServiceCenter.LogPath, "fileEx", "errorOut", ex: ex);
+                    return null;
                 }
             }
 
-            // On a missing file or a read failure it returns a one-byte array, not null, so
-            // callers cannot tell it apart from real data by a null check.
+            // On a missing file it returns a one-byte array; a read failure returns null.
             return new byte[1];
         }
 
@@ -63,8 +63,9 @@ namespace PublishClient.Common
             }
             catch (Exception ex)
             {
-                // Unlike the read path, this combines the log directory with ExcutePath.
-                LogHelp.WriteLog(Path.Combine(ExcutePath, ServiceCenter.LogPath), "fileEx", "errorIn");
+                // Logged as on the read path, and the failure reaches the caller.
+                LogHelp.WriteLog(ServiceCenter.LogPath, "fileEx", "errorIn", ex: ex);
+                throw;
             }
         }
     }

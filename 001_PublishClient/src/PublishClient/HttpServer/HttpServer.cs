@@ -19,13 +19,14 @@ namespace PublishClient.HttpServer
     {
         private HttpListener listner;
         private ConcurrentDictionary<string, ConcurrentQueue<object>> DataCache;
-        private Dictionary<string, HttpListenerWebSocketContext> websocketClients;
+        private ConcurrentDictionary<string, HttpListenerWebSocketContext> websocketClients;
         string clientNmae = "webClient";
         WebSocket backWebSocketClient;
         System.Timers.Timer backResultTimer;
         List<string> urls;
         public bool isListing;
         bool backing;
+        SemaphoreSlim sending = new SemaphoreSlim(1, 1);
         public EventHandler<Exception> OnError;
         public EventHandler<string> OnReciveMsg;
         public EventHandler<string> OnSocketMsg;
@@ -36,7 +37,7 @@ namespace PublishClient.HttpServer
             backResultTimer = new System.Timers.Timer();
             backResultTimer.Interval = 1000;
             backResultTimer.Elapsed += DoBackList;
-            websocketClients = new Dictionary<string, HttpListenerWebSocketContext>();
+            websocketClients = new ConcurrentDictionary<string, HttpListenerWebSocketContext>();
             DataCache = new ConcurrentDictionary<string, ConcurrentQueue<object>>();
             listner = new HttpListener();
             if (listenUrls == null || listenUrls.Count == 0)
@@ -95,7 +96,9 @@ namespace PublishClient.HttpServer
                     if (context.Request.IsWebSocketRequest)
                     {
                         var originStr = context?.Request.QueryString.Get("origin")??"";
-                        if (originStr== "client" || (context.Request.Headers.Get("Origin")??"").StartsWith("app:/"))
+                        var origin = context.Request.Headers.Get("Origin");
+                        //只有本机的桌面程序:不带Origin的origin=client,或app:/
+                        if (context.Request.IsLocal && (originStr== "client" && origin == null || (origin??"").StartsWith("app:/")))
                         {
                             webSocketIn(context, clientNmae);
                         }
@@ -138,7 +141,7 @@ namespace PublishClient.HttpServer
                 else
                 {
                     var newWs = await context.AcceptWebSocketAsync(null);
-                    websocketClients.Add(clientName, newWs);
+                    websocketClients[clientName] = newWs;
                 }
                 GetingData(websocketClients[clientName]);
             }
@@ -188,10 +191,10 @@ namespace PublishClient.HttpServer
                         string resultStr = Encoding.UTF8.GetString(resultBytes.ToArray()) ?? "";
                         if (!string.IsNullOrWhiteSpace(resultStr))
                         {
-                            OnSocketMsg.Invoke(listner, resultStr?.Trim());
+                            OnSocketMsg?.Invoke(listner, resultStr?.Trim());
                         }
 
-                        SendMessage("Receive:" + resultStr.Length, webSocket);
+                        await SendMessage("Receive:" + resultStr.Length, webSocket);
                     }
                     catch (Exception e)
                     {
@@ -203,7 +206,8 @@ namespace PublishClient.HttpServer
         private async Task<bool> SendMessage(string data, WebSocket webSocket)
         {
             if (string.IsNullOrWhiteSpace(data) || webSocket?.State != WebSocketState.Open)
-            { return true; }
+            { return string.IsNullOrWhiteSpace(data); }
+            await sending.WaitAsync().ConfigureAwait(false);
             try
             {
                 var content = Encoding.UTF8.GetBytes(data);
@@ -218,6 +222,10 @@ namespace PublishClient.HttpServer
                 OnError.Invoke(listner, e);
                 return false;
             }
+            finally
+            {
+                sending.Release();
+            }
         }
 
         public async Task<bool> PostTaskDone(object result)
@@ -230,7 +238,10 @@ namespace PublishClient.HttpServer
             {
                 ConcurrentQueue<object> bag = new ConcurrentQueue<object>();
                 bag.Enqueue(result);
-                DataCache.TryAdd(clientNmae, bag);
+                if (!DataCache.TryAdd(clientNmae, bag))
+                {
+                    DataCache[clientNmae].Enqueue(result);
+                }
             }
             return true;
         }
@@ -271,8 +282,9 @@ namespace PublishClient.HttpServer
                         {
                             var backRe = await SendMessage(result.ToString(), backWebSocketClient).ConfigureAwait(false);
                             if (!backRe)
-                            {//失败则重新放入
+                            {//失败则重新放入,下次再发
                                 DataCache[clientNmae].Enqueue(result);
+                                break;
                             }
                         }
                         result = null;
@@ -304,6 +316,11 @@ namespace PublishClient.HttpServer
                     listner?.Close();
                     listner = new HttpListener();
                     isListing = false;
+                    backResultTimer.Stop();
+                    foreach (var client in websocketClients.Values)
+                    {
+                        client.WebSocket.Abort();
+                    }
                 }
                 catch (Exception e)
                 {
@@ -329,6 +346,8 @@ namespace PublishClient.HttpServer
                 {
                     if (DataCache.TryAdd(type, bag))
                     { break; }
+                    if (DataCache.ContainsKey(type))
+                    { DataCache[type].Enqueue(dataStr); break; }
                     await Task.Delay(20);
                 }
             }
@@ -367,10 +386,25 @@ namespace PublishClient.HttpServer
             try
             {
                 HttpListenerRequest request = context.Request;
+                //程序不带Origin;网页只允许app:/
+                var origin = request.Headers.Get("Origin") ?? "";
+                if (origin != "" && !origin.StartsWith("app:/"))
+                {
+                    context.Response.StatusCode = 403;
+                    context.Response.Close();
+                    return;
+                }
                 int l = 0;
                 List<byte> ins = new List<byte>();
                 long availabLength = request.ContentLength64;
                 byte[] bbb = new byte[8192];
+                if (availabLength < 0)//chunked,读到结束
+                {
+                    var body = new MemoryStream();
+                    await request.InputStream.CopyToAsync(body);
+                    ins.AddRange(body.ToArray());
+                    availabLength = ins.Count;
+                }
 
                 int times = 10;
                 while (ins.Count < availabLength && times > 0)
@@ -431,9 +465,10 @@ namespace PublishClient.HttpServer
 
                 //返回收到的消息
                 HttpListenerResponse response = context.Response;
+                //只由using关闭一次,再关会关掉同一连接上下一个请求的响应
                 using (response)
                 {
-                    response.AppendHeader("Access-Control-Allow-Origin", "*");
+                    response.AppendHeader("Access-Control-Allow-Origin", context.Request.Headers.Get("Origin") ?? "");
                     response.AppendHeader("Charset", "utf-8");
                     JObject jo = new JObject();
                     if (!type.StartsWith("{"))
@@ -449,8 +484,6 @@ namespace PublishClient.HttpServer
                     response.ContentEncoding = Encoding.UTF8;
                     System.IO.Stream output = response.OutputStream;
                     await output.WriteAsync(buffer, 0, buffer.Length);
-                    output.Close();
-                    response.Close();
                 }
             }
             catch (Exception ex)
@@ -477,9 +510,10 @@ namespace PublishClient.HttpServer
 
                 //返回收到的消息
                 HttpListenerResponse response = context.Response;
+                //只由using关闭一次,再关会关掉同一连接上下一个请求的响应
                 using (response)
                 {
-                    response.AppendHeader("Access-Control-Allow-Origin", "*");
+                    response.AppendHeader("Access-Control-Allow-Origin", context.Request.Headers.Get("Origin") ?? "");
                     response.AppendHeader("Charset", "utf-8");
                     if (!type.StartsWith("{"))
                     {
@@ -494,8 +528,6 @@ namespace PublishClient.HttpServer
                     response.ContentEncoding = Encoding.UTF8;
                     System.IO.Stream output = response.OutputStream;
                     await output.WriteAsync(buffer, 0, buffer.Length);
-                    output.Close();
-                    response.Close();
                 }
 
 

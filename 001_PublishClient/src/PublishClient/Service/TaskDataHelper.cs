@@ -60,7 +60,7 @@ namespace PublishClient.Service
                 JObject pubTask = taskData["PublishTaskDetails"] as JObject;
                 if (pubTask?.Count > 0)
                 {
-                    if (!plateMap.ContainsKey(pubTask?["apid"].ToString() ?? ""))
+                    if (!plateMap.ContainsKey(pubTask?["apid"]?.ToString() ?? ""))
                     {
                         throw new Exception("不支持的平台:" + pubTask?["apid"]?.ToString());
                     }
@@ -76,7 +76,7 @@ namespace PublishClient.Service
                 JObject syncTask = taskData["SyncDataTaskDetails"] as JObject;
                 if (syncTask?.Count > 0)
                 {
-                    if (!plateMap.ContainsKey(syncTask?["apid"].ToString() ?? ""))
+                    if (!plateMap.ContainsKey(syncTask?["apid"]?.ToString() ?? ""))
                     {
                         throw new Exception("不支持的平台:" + syncTask?["apid"]?.ToString());
                     }

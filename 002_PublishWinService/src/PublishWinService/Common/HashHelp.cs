@@ -11,7 +11,6 @@ namespace PublishWinService.Common
         /// </summary>
         public static string GetMD5(string input)
         {
-            MD5 md5Hash = MD5.Create();
             return GetMD5(Encoding.UTF8.GetBytes(input));
 
         }
@@ -23,7 +22,7 @@ namespace PublishWinService.Common
         /// </summary>
         public static string GetMD5(byte[] inputBytes)
         {
-            MD5 md5Hash = MD5.Create();
+            using MD5 md5Hash = MD5.Create();
             byte[] data = md5Hash.ComputeHash(inputBytes);
 
             StringBuilder sBuilder = new StringBuilder();

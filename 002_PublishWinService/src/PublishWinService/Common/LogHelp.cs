@@ -133,22 +133,25 @@ namespace PublishWinService.Common
         public static void WriteLog(string directoryname,string logtype,string data,StackTrace Stack = null,Exception ex = null)
         {
             //每2s写入
-            if (IOTimer == null)
+            lock (obj_lockFile)
             {
-                // Created lazily on the first WriteLog call, so nothing is flushed until something
-                // has been logged.
-                IOTimer = new Timer();
-                IOTimer.Interval = 2000;
-                IOTimer.Elapsed += (object sender, ElapsedEventArgs e) => 
+                if (IOTimer == null)
                 {
-                    // Skips a tick while an earlier flush is still writing.
-                    if (writting)
+                    // Created lazily on the first WriteLog call, so nothing is flushed until something
+                    // has been logged. The lock lets two racing first calls start only one timer.
+                    IOTimer = new Timer();
+                    IOTimer.Interval = 2000;
+                    IOTimer.Elapsed += (object sender, ElapsedEventArgs e) => 
                     {
-                        return;
-                    }
-                    WriteLogToFile();                                          
-                };
-                IOTimer.Start();
+                        // Skips a tick while an earlier flush is still writing.
+                        if (writting)
+                        {
+                            return;
+                        }
+                        WriteLogToFile();                                          
+                    };
+                    IOTimer.Start();
+                }
             }
             ErrorInfo info = new ErrorInfo()
             {               
@@ -179,19 +182,26 @@ namespace PublishWinService.Common
         private async static void WriteLogToFile()
         {
 
-            if (ErrorList == null || ErrorList.Count == 0) return;
-            writting = true;
+            // Checked and set under the lock, so two ticks cannot both start a flush.
+            lock (obj_lockFile)
+            {
+                if (writting || ErrorList == null || ErrorList.Count == 0) return;
+                writting = true;
+            }
             FileStream fs = null;
             StreamWriter sw = null;
             try
             {                
-                // Swaps in a fresh bag so entries added during the flush go to the next batch
-                // instead of being lost or written twice.
-                var records = ErrorList;
-                ErrorList = new ConcurrentBag<ErrorInfo>();
+                // Takes the entries out of the bag one by one, so an entry added during the flush
+                // goes to this batch or the next and is never lost or written twice.
+                var records = new List<ErrorInfo>();
+                while (ErrorList.TryTake(out var record))
+                {
+                    records.Add(record);
+                }
                 //没话说了，必须得用List一步一步传过来
-                var tempList = records.ToList().OrderBy(m => m.dateTime);
-                string lastlogtype = "";           
+                var tempList = records.OrderBy(m => m.dateTime);
+                string lastfile = "";           
 
                 foreach (var item in tempList)
                 {
@@ -227,14 +237,15 @@ namespace PublishWinService.Common
                         // Files are named per day and log type. For example, type "Init" on
                         // 2024-01-05 goes to "2024-01-05-Init.txt".
                         var file = path + date + "-" + logtype + ".txt";
-                        // A file is reopened only when the log type differs from the previous
-                        // entry's, so runs of the same type share one open stream.
-                        if (logtype != lastlogtype)
+                        // A file is reopened only when the file differs from the previous entry's
+                        // (directory, day or log type), so runs of the same file share one open stream.
+                        if (file != lastfile)
                         {
                             sw?.Close();
                             fs?.Close();
                             fs = new FileStream(file, File.Exists(file) ? FileMode.Append : FileMode.Create);
                             sw = new StreamWriter(fs, Encoding.UTF8);
+                            lastfile = file;
                         }                        
                         if (fs != null && sw != null)
                         {
@@ -243,14 +254,10 @@ namespace PublishWinService.Common
                     }
                     catch
                     {
+                        // After a failure the next entry opens its file again.
+                        lastfile = "";
                         continue;
                     }
-                    finally
-                    {
-                        // Updated even when the entry failed, so the next entry with the same type
-                        // does not reopen the file.
-                        lastlogtype = logtype;
-                    }                   
                 }
             }
             catch

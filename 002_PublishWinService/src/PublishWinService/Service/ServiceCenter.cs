@@ -22,7 +22,7 @@ namespace PublishWinService.Service
 
         public static string LogPath = "PublishWinService";
 
-        private static System.Timers.Timer InitTimer;
+        public static System.Timers.Timer InitTimer;
 
         private static WebClient client = null;
         public static bool isStart = false;
@@ -52,12 +52,15 @@ namespace PublishWinService.Service
         async static void Init(object sender, System.Timers.ElapsedEventArgs e)
         {
             // Skips a tick while the previous one is still running. The check and the set are
-            // separate steps, so two timer threads can still both pass.
-            if (isDownloading)
+            // one step under the lock, so two timer threads cannot both pass.
+            lock (InitTimer)
             {
-                return;
+                if (isDownloading)
+                {
+                    return;
+                }
+                isDownloading = true;
             }
-            isDownloading = true;
             Process[] ps = null;
             try
             {
@@ -79,6 +82,11 @@ namespace PublishWinService.Service
                 // With this 2 second wait and the 3 second interval, each tick takes at least 2
                 // seconds before it checks the client.
                 await Task.Delay(2000);
+                // The service stopped during the wait: the client is not started again.
+                if (!InitTimer.Enabled)
+                {
+                    return;
+                }
                 if (File.Exists(PathHelp.ExcutePath + Path.DirectorySeparatorChar.ToString() + ClientName))
                 {
                    
@@ -110,9 +118,9 @@ namespace PublishWinService.Service
                     LogHelp.WriteLog(LogPath, "Init", "启动文件被缺失");
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                LogHelp.WriteLog(LogPath, "Init", "启动文件被缺失");
+                LogHelp.WriteLog(LogPath, "Init", "client启动错误", new StackTrace(), ex);
             }
             finally
             {
