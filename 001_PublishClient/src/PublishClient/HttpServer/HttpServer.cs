@@ -468,7 +468,7 @@ namespace PublishClient.HttpServer
                 //只由using关闭一次,再关会关掉同一连接上下一个请求的响应
                 using (response)
                 {
-                    response.AppendHeader("Access-Control-Allow-Origin", context.Request.Headers.Get("Origin") ?? "");
+                    response.AppendHeader("Access-Control-Allow-Origin", origin);
                     response.AppendHeader("Charset", "utf-8");
                     JObject jo = new JObject();
                     if (!type.StartsWith("{"))
