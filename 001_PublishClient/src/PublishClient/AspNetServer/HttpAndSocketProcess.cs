@@ -8,6 +8,7 @@ using System.Timers;
 using System.Web;
 using PublishClient.Common;
 using PublishClient.Service;
+using PubLishClientCore.SqlLite;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
 
@@ -66,10 +67,10 @@ namespace PubLishClient.AspNetServer
                 {
                     if (websocketClients.ContainsKey(otherName))
                     {
-                        var OtheClient = websocketClients[otherName];
+                        var otherClient = websocketClients[otherName];
                         websocketClients[otherName] = websocketClients[clientName];
-                        if (OtheClient.State == WebSocketState.Open)
-                            OtheClient.Abort();
+                        if (otherClient.State == WebSocketState.Open)
+                            otherClient.Abort();
                     }
 
                     websocketClients[clientName] = webSocket;
@@ -324,13 +325,13 @@ namespace PubLishClient.AspNetServer
         {
             try
             {
-                var s = await ServiceCenter.sqlLiteInstance.GetTaskState(taskid);
-                return s.ToString();
+                var state = await ServiceCenter.sqlLiteInstance.GetTaskState(taskid);
+                return state.ToString();
             }
             catch (Exception e)
             {
                 OnError?.Invoke(null, e);
-                return $"-1";
+                return ((int)TaskState.NotExistOrError).ToString();
             }
         }
 
@@ -348,49 +349,49 @@ namespace PubLishClient.AspNetServer
                 }
 
                 int byteLen = 0;
-                List<byte> reciveByteStr = new List<byte>();
+                List<byte> receivedBytes = new List<byte>();
                 if (request.ContentLength == null)
                 {
                     var body = new System.IO.MemoryStream();
                     await request.Body.CopyToAsync(body);
-                    reciveByteStr.AddRange(body.ToArray());
+                    receivedBytes.AddRange(body.ToArray());
                 }
-                var contLen = request.ContentLength ?? reciveByteStr.Count;
-                byte[] recevieByte = new byte[contLen];
+                var contLen = request.ContentLength ?? receivedBytes.Count;
+                byte[] readBuffer = new byte[contLen];
                 int len = 0;
                 int waitTimes = 50;
-                while (waitTimes > 0 && contLen > reciveByteStr.Count)
+                while (waitTimes > 0 && contLen > receivedBytes.Count)
                 {
-                    byteLen = await request.Body.ReadAsync(recevieByte, 0, recevieByte.Length);
+                    byteLen = await request.Body.ReadAsync(readBuffer, 0, readBuffer.Length);
                     waitTimes--;
                     len += byteLen;
-                    if (byteLen != recevieByte.Length)
+                    if (byteLen != readBuffer.Length)
                     {
-                        using (System.IO.MemoryStream ms = new System.IO.MemoryStream(recevieByte))
+                        using (System.IO.MemoryStream ms = new System.IO.MemoryStream(readBuffer))
                         {
                             var readValue = new byte[byteLen];
                             await ms.ReadAsync(readValue, 0, readValue.Length);
-                            reciveByteStr.AddRange(readValue);
-                            recevieByte = new byte[contLen - len];
+                            receivedBytes.AddRange(readValue);
+                            readBuffer = new byte[contLen - len];
                             await Task.Delay(100);
                         }
                     }
                     else
                     {
-                        reciveByteStr.AddRange(recevieByte);
+                        receivedBytes.AddRange(readBuffer);
                     }
 
-                    if (reciveByteStr.Count == contLen)
+                    if (receivedBytes.Count == contLen)
                         break;
                 }
 
-                var strRet = Encoding.UTF8.GetString(reciveByteStr?.Count > 0 ? reciveByteStr.ToArray() : recevieByte)
+                var strRet = Encoding.UTF8.GetString(receivedBytes?.Count > 0 ? receivedBytes.ToArray() : readBuffer)
                     .Trim();
-                var responseString = "ok:" + reciveByteStr.Count + "/" + contLen;
-                if (contLen > 0 && reciveByteStr.Count != contLen)
+                var responseString = "ok:" + receivedBytes.Count + "/" + contLen;
+                if (contLen > 0 && receivedBytes.Count != contLen)
                 {
                     OnError.Invoke(null,
-                        new Exception("reciveError:" + reciveByteStr.Count + "/" + contLen));
+                        new Exception("reciveError:" + receivedBytes.Count + "/" + contLen));
                     responseString = "TimeOut";
                 }
                 else if (ServiceCenter.PubService == null)
@@ -575,7 +576,7 @@ namespace PubLishClient.AspNetServer
 
                 #endregion
 
-                WebSocketReceiveResult re2 = null;
+                WebSocketReceiveResult lastResult = null;
                 while (true)
                 {
                     List<byte> resultBytes = new List<byte>();
@@ -587,7 +588,7 @@ namespace PubLishClient.AspNetServer
 
                         WebSocketReceiveResult re =
                             await webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), System.Threading.CancellationToken.None).ConfigureAwait(false);
-                        re2 = re;
+                        lastResult = re;
                         if (re.Count < buffer.Length)
                         {
                             waitTimes--;
@@ -599,7 +600,7 @@ namespace PubLishClient.AspNetServer
                             resultBytes.AddRange(msgRe);
                         }
 
-                        if (re2?.CloseStatus != null || re.EndOfMessage || waitTimes <= 0)
+                        if (lastResult?.CloseStatus != null || re.EndOfMessage || waitTimes <= 0)
                             break;
                     }
 
@@ -609,14 +610,14 @@ namespace PubLishClient.AspNetServer
                         OnSocketMsg?.Invoke(null, buf?.Trim());
                     }
 
-                    if (re2 != null && !re2.CloseStatus.HasValue)
+                    if (lastResult != null && !lastResult.CloseStatus.HasValue)
                     {
                         await SendMessage("Receive:"+buf.Length, webSocket);
                         resultBytes = null;
                         continue;
                     }
 
-                    await webSocket.CloseAsync(re2.CloseStatus.Value, re2.CloseStatusDescription,
+                    await webSocket.CloseAsync(lastResult.CloseStatus.Value, lastResult.CloseStatusDescription,
                        System.Threading.CancellationToken.None);
                     break;
                 }

@@ -20,7 +20,7 @@ namespace PublishClient.HttpServer
         private HttpListener listner;
         private ConcurrentDictionary<string, ConcurrentQueue<object>> DataCache;
         private ConcurrentDictionary<string, HttpListenerWebSocketContext> websocketClients;
-        string clientNmae = "webClient";
+        string clientName = "webClient";
         WebSocket backWebSocketClient;
         System.Timers.Timer backResultTimer;
         List<string> urls;
@@ -100,7 +100,7 @@ namespace PublishClient.HttpServer
                         //只有本机的桌面程序:不带Origin的origin=client,或app:/
                         if (context.Request.IsLocal && (originStr== "client" && origin == null || (origin??"").StartsWith("app:/")))
                         {
-                            webSocketIn(context, clientNmae);
+                            webSocketIn(context, clientName);
                         }
                         else
                         {
@@ -128,14 +128,14 @@ namespace PublishClient.HttpServer
             {
                 if (websocketClients.ContainsKey(clientName))
                 {
-                    var olws = websocketClients[clientName].WebSocket;
+                    var oldWs = websocketClients[clientName].WebSocket;
 
                     var newWs = await context.AcceptWebSocketAsync(null);
                     websocketClients[clientName] = newWs;
 
-                    if (olws.State == WebSocketState.Open)
+                    if (oldWs.State == WebSocketState.Open)
                     {
-                        olws.Abort();
+                        oldWs.Abort();
                     }
                 }
                 else
@@ -230,17 +230,17 @@ namespace PublishClient.HttpServer
 
         public async Task<bool> PostTaskDone(object result)
         {
-            if (DataCache.ContainsKey(clientNmae))
+            if (DataCache.ContainsKey(clientName))
             {
-                DataCache[clientNmae].Enqueue(result);
+                DataCache[clientName].Enqueue(result);
             }
             else
             {
                 ConcurrentQueue<object> bag = new ConcurrentQueue<object>();
                 bag.Enqueue(result);
-                if (!DataCache.TryAdd(clientNmae, bag))
+                if (!DataCache.TryAdd(clientName, bag))
                 {
-                    DataCache[clientNmae].Enqueue(result);
+                    DataCache[clientName].Enqueue(result);
                 }
             }
             return true;
@@ -252,9 +252,9 @@ namespace PublishClient.HttpServer
             try
             {
                 backing = true;
-                if (DataCache != null && DataCache.ContainsKey(clientNmae))
+                if (DataCache != null && DataCache.ContainsKey(clientName))
                 {
-                    var bagList = DataCache[clientNmae];
+                    var bagList = DataCache[clientName];
                     if (!(bagList?.Count > 0))//没数据,直接返回
                     {
                         return ;
@@ -264,9 +264,9 @@ namespace PublishClient.HttpServer
                     //为了发送实时,把数据读取放在了连接检查之上
                     if (backWebSocketClient == null || backWebSocketClient.State != WebSocketState.Open)
                     {
-                        if (websocketClients.ContainsKey(clientNmae))
+                        if (websocketClients.ContainsKey(clientName))
                         {
-                            backWebSocketClient = websocketClients[clientNmae].WebSocket;
+                            backWebSocketClient = websocketClients[clientName].WebSocket;
                         }
                     }
                     if (backWebSocketClient?.State != WebSocketState.Open)
@@ -283,7 +283,7 @@ namespace PublishClient.HttpServer
                             var backRe = await SendMessage(result.ToString(), backWebSocketClient).ConfigureAwait(false);
                             if (!backRe)
                             {//失败则重新放入,下次再发
-                                DataCache[clientNmae].Enqueue(result);
+                                DataCache[clientName].Enqueue(result);
                                 break;
                             }
                         }
@@ -331,23 +331,23 @@ namespace PublishClient.HttpServer
 
         private async Task CacheDataIn(string result)
         {
-            var resultStr = result.Split('&');
-            var type = resultStr[0].Split('=')[1];
-            var dataStr = HttpUtility.UrlDecode(resultStr[1].Split('=')[1]);
+            var data = result.Split('&');
+            var type = data[0].Split('=')[1];
+            var value = HttpUtility.UrlDecode(data[1].Split('=')[1]);
             if (DataCache.ContainsKey(type))
             {
-                DataCache[type].Enqueue(dataStr);
+                DataCache[type].Enqueue(value);
             }
             else
             {
                 ConcurrentQueue<object> bag = new ConcurrentQueue<object>();
-                bag.Enqueue(dataStr);
+                bag.Enqueue(value);
                 for (int j = 0; j < 3; j++)
                 {
                     if (DataCache.TryAdd(type, bag))
                     { break; }
                     if (DataCache.ContainsKey(type))
-                    { DataCache[type].Enqueue(dataStr); break; }
+                    { DataCache[type].Enqueue(value); break; }
                     await Task.Delay(20);
                 }
             }
@@ -394,26 +394,26 @@ namespace PublishClient.HttpServer
                     context.Response.Close();
                     return;
                 }
-                int l = 0;
-                List<byte> ins = new List<byte>();
-                long availabLength = request.ContentLength64;
-                byte[] bbb = new byte[8192];
-                if (availabLength < 0)//chunked,读到结束
+                int byteLen = 0;
+                List<byte> receivedBytes = new List<byte>();
+                long contLen = request.ContentLength64;
+                byte[] readBuffer = new byte[8192];
+                if (contLen < 0)//chunked,读到结束
                 {
                     var body = new MemoryStream();
                     await request.InputStream.CopyToAsync(body);
-                    ins.AddRange(body.ToArray());
-                    availabLength = ins.Count;
+                    receivedBytes.AddRange(body.ToArray());
+                    contLen = receivedBytes.Count;
                 }
 
                 int times = 10;
-                while (ins.Count < availabLength && times > 0)
+                while (receivedBytes.Count < contLen && times > 0)
                 {
-                    int toRead = (int)Math.Min(bbb.Length, availabLength - ins.Count);
-                    l = await request.InputStream.ReadAsync(bbb, 0, toRead);
-                    if (l > 0)
+                    int toRead = (int)Math.Min(readBuffer.Length, contLen - receivedBytes.Count);
+                    byteLen = await request.InputStream.ReadAsync(readBuffer, 0, toRead);
+                    if (byteLen > 0)
                     {
-                        ins.AddRange(new ArraySegment<byte>(bbb, 0, l));
+                        receivedBytes.AddRange(new ArraySegment<byte>(readBuffer, 0, byteLen));
                     }
                     else
                     {
@@ -422,17 +422,17 @@ namespace PublishClient.HttpServer
                     }
                 }
 
-                string result = Encoding.UTF8.GetString(ins.ToArray()).Trim();
+                string result = Encoding.UTF8.GetString(receivedBytes.ToArray()).Trim();
 
-                string type = "ok:" + ins.Count + "/" + availabLength;
+                string responseString = "ok:" + receivedBytes.Count + "/" + contLen;
 
-                if (ins.Count != availabLength)
+                if (receivedBytes.Count != contLen)
                 {
-                    type = "TimeOut";
+                    responseString = "TimeOut";
                 }
                 else if (ServiceCenter.PubService==null)
                 {
-                    type = "wait";
+                    responseString = "wait";
                     if (!string.IsNullOrWhiteSpace(result) && result.Length > 100)
                     {
                         OnReciveMsg?.Invoke(listner, result);
@@ -444,7 +444,7 @@ namespace PublishClient.HttpServer
                 }
                 else if (result?.Length <= 100) //副主机询问等获取
                 {
-                    type = await GetCacheData(result).ConfigureAwait(false);
+                    responseString = await GetCacheData(result).ConfigureAwait(false);
                 }
                 else if (!string.IsNullOrWhiteSpace(result) && result.Length > 100)
                 {
@@ -460,7 +460,7 @@ namespace PublishClient.HttpServer
                 }
                 else
                 {
-                    type = "too short";
+                    responseString = "too short";
                 }
 
                 //返回收到的消息
@@ -471,15 +471,15 @@ namespace PublishClient.HttpServer
                     response.AppendHeader("Access-Control-Allow-Origin", origin);
                     response.AppendHeader("Charset", "utf-8");
                     JObject jo = new JObject();
-                    if (!type.StartsWith("{"))
+                    if (!responseString.StartsWith("{"))
                     {
-                        jo["Msg"] = type;
+                        jo["Msg"] = responseString;
                     }
                     else
                     {
                         jo = null;
                     }
-                    byte[] buffer = Encoding.UTF8.GetBytes(jo != null ? jo.ToString() : type);
+                    byte[] buffer = Encoding.UTF8.GetBytes(jo != null ? jo.ToString() : responseString);
                     response.ContentLength64 = buffer.Length;
                     response.ContentEncoding = Encoding.UTF8;
                     System.IO.Stream output = response.OutputStream;
@@ -503,10 +503,10 @@ namespace PublishClient.HttpServer
         private async Task DoTask(HttpListenerContext context, string msg)
         {
             JObject jo = new JObject();
-            string type = "ok";
+            string resultStr = "ok";
             try
             {
-                type = await ServiceCenter.DoTaskNow(JObject.Parse(msg)).ConfigureAwait(false);
+                resultStr = await ServiceCenter.DoTaskNow(JObject.Parse(msg)).ConfigureAwait(false);
 
                 //返回收到的消息
                 HttpListenerResponse response = context.Response;
@@ -515,15 +515,15 @@ namespace PublishClient.HttpServer
                 {
                     response.AppendHeader("Access-Control-Allow-Origin", context.Request.Headers.Get("Origin") ?? "");
                     response.AppendHeader("Charset", "utf-8");
-                    if (!type.StartsWith("{"))
+                    if (!resultStr.StartsWith("{"))
                     {
-                        jo["Msg"] = type;
+                        jo["Msg"] = resultStr;
                     }
                     else
                     {
                         jo = null;
                     }
-                    byte[] buffer = Encoding.UTF8.GetBytes(jo != null ? jo.ToString() : type);
+                    byte[] buffer = Encoding.UTF8.GetBytes(jo != null ? jo.ToString() : resultStr);
                     response.ContentLength64 = buffer.Length;
                     response.ContentEncoding = Encoding.UTF8;
                     System.IO.Stream output = response.OutputStream;
