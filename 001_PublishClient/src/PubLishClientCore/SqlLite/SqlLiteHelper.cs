@@ -104,10 +104,10 @@ namespace PubLishClientCore.SqlLite
                     tmpList.Add(new TransModel { CmdText = this.cmdCreateTable });
                     tmpList.Add(new TransModel { CmdText = this.createIndex });
                     // @expireDate in deleteExpireData binds to this parameter.
-                    var newLess = new SQLiteParameter { ParameterName = "expireDate", Value = expireDate };
+                    var expireDatep = new SQLiteParameter { ParameterName = "expireDate", Value = expireDate };
                     var result = await ExecTransaction(tmpList);
                     //删除过期数据,表建好之后
-                    await ExecuteNonQuery(deleteExpireData, newLess);
+                    await ExecuteNonQuery(deleteExpireData, expireDatep);
                     // Only a committed schema transaction marks the helper as initialised. A
                     // failure leaves later calls free to retry.
                     inited = result;
@@ -145,7 +145,7 @@ namespace PubLishClientCore.SqlLite
                         {
                             //将sql语句赋给cmd
                             cmd.CommandText = cmdText;
-                            // A null array means no parameters, as for the expiry delete.
+                            // A null array means no parameters.
                             if (paramters != null)
                             {
                                 //将参数列表赋给cmd
@@ -404,12 +404,12 @@ namespace PubLishClientCore.SqlLite
                 }
                 string tmpsql = "select state from taskData where taskId=@taskId";
                 var taskidp = new SQLiteParameter { ParameterName = "taskId", Value = taskId };
-                var stateCob = await helper.ExecuteScalar(tmpsql, taskidp);
-                if (stateCob == null)
+                var state = await helper.ExecuteScalar(tmpsql, taskidp);
+                if (state == null)
                 {
-                    stateCob = "-1";
+                    state = ((int)TaskState.NotExistOrError).ToString();
                 }
-                return stateCob;
+                return state;
             }
 
             public async Task<JObject> GetTaskData(string taskId)
@@ -421,12 +421,12 @@ namespace PubLishClientCore.SqlLite
                 }
                 string tmpsql = "select taskData from taskData where taskId=@taskId";
                 var taskidp = new SQLiteParameter { ParameterName = "taskId", Value = taskId };
-                var taskDataCob = (await helper.ExecuteScalar(tmpsql, taskidp))?.ToString() ?? "";
+                var taskDataStr = (await helper.ExecuteScalar(tmpsql, taskidp))?.ToString() ?? "";
                 // Anything not shaped like a JSON object, including a missing row (empty string),
                 // yields null rather than a parse error.
-                if (taskDataCob.StartsWith("{") && taskDataCob.EndsWith("}"))
+                if (taskDataStr.StartsWith("{") && taskDataStr.EndsWith("}"))
                 {
-                    return JObject.Parse(taskDataCob);
+                    return JObject.Parse(taskDataStr);
                 }
                 else
                 {

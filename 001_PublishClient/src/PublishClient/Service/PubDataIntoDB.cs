@@ -81,22 +81,22 @@ namespace PublishClient.Service
         {
             try
             {
-                JObject jobject1 = taskData["TaskHeaderInput"] as JObject;
+                JObject header = taskData["TaskHeaderInput"] as JObject;
                 if (((taskData["PublishTaskDetails"] as JObject)?.Count ?? 0) > 0)
                 {
-                    if (jobject1?["TaskId"] != null)
+                    if (header?["TaskId"] != null)
                     {
                         // The insert is not awaited, so the "Pub:" log line may be written before
                         // the row exists or even if the insert fails, for example on a duplicate
                         // taskId.
-                        ServiceCenter.sqlLiteInstance.InsertTaskDataBody(jobject1["TaskId"]?.ToString(), taskData);
-                        ServiceCenter.LogPath.WriteLog("GetTaskList", "Pub:" + jobject1["TaskId"]?.ToString());
+                        ServiceCenter.sqlLiteInstance.InsertTaskDataBody(header["TaskId"]?.ToString(), taskData);
+                        ServiceCenter.LogPath.WriteLog("GetTaskList", "Pub:" + header["TaskId"]?.ToString());
                         return;
                     }
                 }
                 // Logged only when the id is missing. A task with an id but no details is dropped
                 // silently.
-                if (string.IsNullOrWhiteSpace(jobject1?["TaskId"]?.ToString()))
+                if (string.IsNullOrWhiteSpace(header?["TaskId"]?.ToString()))
                     ServiceCenter.LogPath.WriteLog("GetTaskList", "Error:NoTaskData");
             }
             catch (Exception ex)
