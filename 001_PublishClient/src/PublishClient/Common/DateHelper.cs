@@ -63,7 +63,7 @@ namespace PublishClient.Common
                 try
                 {
                     DateTime dt = time.AddSeconds(long.Parse(Stamp));
-                    return dt.ToString("yyyy-MM-dd HH:mm:ss"); ;
+                    return dt.ToString("yyyy-MM-dd HH:mm:ss");
                 }
                 catch
                 {

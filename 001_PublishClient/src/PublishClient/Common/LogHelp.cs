@@ -220,7 +220,7 @@ namespace PublishClient.Common
 
                 foreach (var error in sortItems)
                 {
-                    var data = error.logtype;
+                    var logtype = error.logtype;
                     try
                     {
 
@@ -247,7 +247,7 @@ namespace PublishClient.Common
                         // just before midnight can land in the next day's file.
                         string fileDate = DateTime.Now.ToString("yyyy-MM-dd");
 
-                        string filePath = dirPath + fileDate + "-" + data + ".txt";
+                        string filePath = dirPath + fileDate + "-" + logtype + ".txt";
 
                         // A stream is kept open while consecutive entries share a path; it is
                         // reopened only when the directory, log type or day changes.
@@ -262,7 +262,7 @@ namespace PublishClient.Common
 
                         if (fs != null && sw != null)
                         {
-                            await sw.WriteLineAsync("ip:" + LocalIp + ">>date:" + error.DateTimeString + ">>logtype:" + data + ">>content:" + Content + ">>error:" + msg);
+                            await sw.WriteLineAsync("ip:" + LocalIp + ">>date:" + error.DateTimeString + ">>logtype:" + logtype + ">>content:" + Content + ">>error:" + msg);
                         }
                         continue;
 

@@ -18,7 +18,7 @@ namespace PublishClient.Common
         {
             // Uses the directory of the assembly that holds HttpHelp, not the current working
             // directory, so the result is the same whatever directory the process starts in.
-            ExcutePath = Path.GetDirectoryName((new HttpHelp()).GetType().Assembly.Location);
+            ExcutePath = Path.GetDirectoryName(typeof(HttpHelp).Assembly.Location);
         }
         /// <summary>
         /// 读取本地文件
