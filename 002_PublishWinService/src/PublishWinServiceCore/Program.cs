@@ -19,13 +19,13 @@ namespace PublishWinServiceCore
 
             // GetDirectoryName strips the trailing separator from BaseDirectory, so a run from the
             // program's own folder compares equal to the current directory.
-            string SimpleDir = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
+            string ownDir = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
 
-            bool localFire = dir != SimpleDir;
+            bool asService = dir != ownDir;
 
             // Started from its own folder with no arguments, the program exits without hosting
             // anything.
-            if (!localFire)
+            if (!asService)
             {
                 if (args == null || args.Length == 0)
                 {
@@ -64,14 +64,13 @@ namespace PublishWinServiceCore
         }
 
         /// <summary>
-        /// Reading isStart forces ServiceCenter's static constructor to run, which starts its
+        /// Starting InitTimer forces ServiceCenter's static constructor to run, which starts its
         /// polling timer; after an earlier stop the timer is started again. The timer keeps
         /// running after this method returns, until StopAsync.
         /// </summary>
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
             await Task.Delay(1000);
-            var t = PublishWinService.Service.ServiceCenter.isStart;
             PublishWinService.Service.ServiceCenter.InitTimer.Start();
         }
 

@@ -64,13 +64,12 @@ namespace PublishWinService.Common
             {
                 if (_LocalIp == null)
                 {
-                    string str = NetworkInterface.GetAllNetworkInterfaces()
+                    _LocalIp = NetworkInterface.GetAllNetworkInterfaces()
                                     .Select(p => p.GetIPProperties())   //选择ip信息
                                     .SelectMany(p => p.UnicastAddresses)  //单播
                                     .Where(p => p.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(p.Address))  //筛选
                                     .FirstOrDefault()?   //选择第一个地址（场景：一个pc可能有多个网卡）
                                     .Address.ToString(); //ip地址转字符串
-                    _LocalIp = str;
                 }
                 return _LocalIp;
             }
@@ -93,7 +92,7 @@ namespace PublishWinService.Common
             {
                 try
                 {
-                    string basepath = BasePath + Path.DirectorySeparatorChar.ToString() + "Log" + Path.DirectorySeparatorChar.ToString();
+                    string basepath = BasePath + Path.DirectorySeparatorChar + "Log" + Path.DirectorySeparatorChar;
 
                     if (!Directory.Exists(basepath))
                     {
@@ -224,7 +223,7 @@ namespace PublishWinService.Common
                         }
 
 
-                        string path = BasePath + Path.DirectorySeparatorChar.ToString() + "Log" + Path.DirectorySeparatorChar.ToString() + directoryname+ Path.DirectorySeparatorChar.ToString();
+                        string path = BasePath + Path.DirectorySeparatorChar + "Log" + Path.DirectorySeparatorChar + directoryname+ Path.DirectorySeparatorChar;
                         if (!Directory.Exists(path))
                         {
                             Directory.CreateDirectory(path);
@@ -288,11 +287,11 @@ namespace PublishWinService.Common
         /// <param name="name"></param>
         public static void WriteDataFile(string data,string name)
         {
-            if (!Directory.Exists(BasePath + Path.DirectorySeparatorChar.ToString() + "Log" + Path.DirectorySeparatorChar.ToString()))
+            if (!Directory.Exists(BasePath + Path.DirectorySeparatorChar + "Log" + Path.DirectorySeparatorChar))
             {
-                Directory.CreateDirectory(BasePath + Path.DirectorySeparatorChar.ToString() + "Log" + Path.DirectorySeparatorChar.ToString());
+                Directory.CreateDirectory(BasePath + Path.DirectorySeparatorChar + "Log" + Path.DirectorySeparatorChar);
             }
-            string file = BasePath + Path.DirectorySeparatorChar.ToString() + "Log" + Path.DirectorySeparatorChar.ToString() + name + ".txt";
+            string file = BasePath + Path.DirectorySeparatorChar + "Log" + Path.DirectorySeparatorChar + name + ".txt";
             // Overwrites any existing file of that name.
             File.WriteAllText(file, data);
         }

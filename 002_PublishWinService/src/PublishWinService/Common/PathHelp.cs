@@ -17,8 +17,7 @@ namespace PublishWinService.Common
         /// </summary>
         static PathHelp()
         {
-            var class_path = new PathHelp().GetType().Assembly.Location;
-            ExcutePath = Path.GetDirectoryName(class_path);
+            ExcutePath = Path.GetDirectoryName(typeof(PathHelp).Assembly.Location);
         }
 
     }

@@ -31,8 +31,8 @@ namespace PublishWinService.Service
         private static string clientMD5;
         private static DateTime updateDate = DateTime.Now;
         /// <summary>
-        /// Runs on first access to any static member, so the timer starts as soon as Worker reads
-        /// isStart.
+        /// Runs on first access to any static member, so the timer starts as soon as Worker starts
+        /// InitTimer.
         /// </summary>
         static ServiceCenter()
         {
@@ -87,20 +87,20 @@ namespace PublishWinService.Service
                 {
                     return;
                 }
-                if (File.Exists(PathHelp.ExcutePath + Path.DirectorySeparatorChar.ToString() + ClientName))
+                if (File.Exists(PathHelp.ExcutePath + Path.DirectorySeparatorChar + ClientName))
                 {
                    
                     ps = System.Diagnostics.Process.GetProcessesByName(ClientName);
                     if (ps != null && ps.Length < 1)
                         ps = System.Diagnostics.Process.GetProcessesByName(ClientName.Split('.')[0]);
-                    if (ps == null || ps.Length == 0 || ps == null)
+                    if (ps == null || ps.Length == 0)
                     {
                         // One Process object is created once and started again on every later tick
                         // that finds no running client.
                         if (p == null)
                         {
                             p = new System.Diagnostics.Process();
-                            p.StartInfo.FileName = PathHelp.ExcutePath + Path.DirectorySeparatorChar.ToString() + ClientName;
+                            p.StartInfo.FileName = PathHelp.ExcutePath + Path.DirectorySeparatorChar + ClientName;
                             p.StartInfo.CreateNoWindow = true;
                             p.StartInfo.Verb = "runas";
                         }
